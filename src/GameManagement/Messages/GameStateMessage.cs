@@ -1,0 +1,39 @@
+using AlvoLor.Shared.RemoteConsole.GameManagement.States;
+using AlvoLor.Shared.RemoteConsole.Networking;
+using AlvoLor.Shared.RemoteConsole.Networking.Messages;
+
+namespace AlvoLor.Shared.RemoteConsole.GameManagement.Messages
+{
+    public class GameStateMessage : MessageBase
+    {
+        public GameState GameState;
+
+        public GameStateMessage()
+        {
+        }
+        
+        public GameStateMessage(GameState gameState)
+        {
+            GameState = gameState;
+        }
+
+        /// <summary>
+        /// Assumes GameState was set, which holds when the message comes from the GameServer
+        /// constructor path.
+        /// </summary>
+        protected override void Serialize(NetworkWriter writer)
+        {
+            GameState.Serialize(writer);
+        }
+        
+        /// <summary>
+        /// Always builds a fresh GameState, so a received message never shares an instance with the
+        /// sender's state.
+        /// </summary>
+        protected override void Deserialize(Networking.NetworkReader reader)
+        {
+            GameState = new GameState();
+            GameState.Deserialize(reader);
+        }
+    }
+}
