@@ -73,13 +73,37 @@ namespace AlvoLor.Shared.RemoteConsole.Tests
         [Fact]
         public void DisconnectedClientIsDropped()
         {
-            Request(TestGameServer.RecordSocketMessageId);
-            Assert.True(SpinWait.SpinUntil(() => server.LastSocket != null, 5000));
-            Assert.NotNull(server.GetClient(server.LastSocket));
+            var socket = ServerSideSocket();
+            Assert.NotNull(server.GetClient(socket));
 
             client.Close();
 
-            Assert.True(SpinWait.SpinUntil(() => server.GetClient(server.LastSocket) == null, 5000));
+            Assert.True(SpinWait.SpinUntil(() => server.GetClient(socket) == null, 5000));
+        }
+
+        [Fact]
+        public void StoppingTheServerEndsTheClientsConnection()
+        {
+            var disconnected = new ManualResetEventSlim();
+            var receiver = new PayloadReceiver(client.Client);
+            receiver.OnDisconnected += disconnected.Set;
+            receiver.BeginReceive();
+            ServerSideSocket();
+
+            server.Stop();
+
+            Assert.True(disconnected.Wait(5000));
+        }
+
+        /// <summary>
+        /// Waits until the server has served this test's client, and returns the client's socket on
+        /// the server's side.
+        /// </summary>
+        private Socket ServerSideSocket()
+        {
+            Request(TestGameServer.RecordSocketMessageId);
+            Assert.True(SpinWait.SpinUntil(() => server.LastSocket != null, 5000));
+            return server.LastSocket;
         }
 
         /// <summary>

@@ -14,12 +14,11 @@ namespace AlvoLor.Shared.RemoteConsole.GameManagement
 
         private DateTime lastGameStateUpdate = DateTime.Now;
 
-        public GameServer() { }
+        public GameServer()
+        {
+            gameState = CreateGameState();
+        }
 
-        /// <summary>
-        /// Only this constructor builds the game state; after the parameterless one it stays null
-        /// and sending it would fail.
-        /// </summary>
         public GameServer(IPAddress ipAddress, int port) : base(ipAddress, port)
         {
             gameState = CreateGameState();

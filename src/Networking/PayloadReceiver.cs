@@ -140,7 +140,8 @@ namespace AlvoLor.Shared.RemoteConsole.Networking
 
         private void OnDataReceived(IAsyncResult ar)
         {
-            if (!socket.Connected)
+            // Ended here already; a reset from the other side is ended below like a remote close
+            if (!isRunning)
             {
                 return;
             }

@@ -18,8 +18,8 @@ namespace AlvoLor.Shared.RemoteConsole.GameManagement.Messages
         }
 
         /// <summary>
-        /// Assumes GameState was set, which holds when the message comes from the GameServer
-        /// constructor path.
+        /// Assumes GameState was set, which holds for the state that both GameServer constructors
+        /// build.
         /// </summary>
         protected override void Serialize(NetworkWriter writer)
         {

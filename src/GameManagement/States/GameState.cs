@@ -35,11 +35,11 @@ namespace AlvoLor.Shared.RemoteConsole.GameManagement.States
             // Up-time is truncated to whole seconds, so 90.7 seconds is read back as 90.
             writer.Write((long)UpTime.TotalSeconds);
             
-            // The count is also a byte, but the loop writes every player, so more than 255 players
-            // would desynchronize the reader.
+            // The count is also a byte and wraps the same way, and only as many players as it
+            // says are written, so the reader stays in step.
             byte playerCount = (byte)Players.Count;
             writer.Write(playerCount);
-            for (int i = 0; i < Players.Count; i++)
+            for (int i = 0; i < playerCount; i++)
             {
                 Players[i].Serialize(writer);
             }
