@@ -80,10 +80,8 @@ namespace AlvoLor.Shared.RemoteConsole.Networking
                 return;
             }
 
-            if (socket.Connected)
-            {
-                socket.Close();
-            }
+            // Closed even when a reset has already left it not connected, so its handle is released
+            socket.Close();
 
             isRunning = false;
             OnDisconnectedInternal();

@@ -78,12 +78,6 @@ namespace AlvoLor.Shared.RemoteConsole.Networking
         /// </summary>
         public void SendPayload(bool startNewPayload)
         {
-            // No messages to send
-            if (!hasPayload)
-            {
-                return;
-            }
-
             // Not connected, can't send a payload
             if (!client.Client.Connected)
             {
@@ -92,6 +86,12 @@ namespace AlvoLor.Shared.RemoteConsole.Networking
 
             lock (payloadWriter)
             {
+                // No messages to send; checked under the lock, as another thread may have just sent them
+                if (!hasPayload)
+                {
+                    return;
+                }
+
                 payloadWriter.FinishMessage();
                 var messageData = payloadWriter.GetMessageData();
 
