@@ -58,14 +58,14 @@ namespace AlvoLor.Shared.RemoteConsole.GameManagement
         }
         
         public void SendGameState() => Send(200, new GameStateMessage(gameState));
-        public void SendGameState(Networking.Communication.ClientState client) => Send(200, new GameStateMessage(gameState), client);
+        public void SendGameState(ClientState client) => Send(200, new GameStateMessage(gameState), client);
         
         /// <summary>
         /// Requests from a socket with no known client are dropped without a reply.
         /// </summary>
         private void OnGameStateRequestReceived(NetworkMessage message)
         {
-            Networking.Communication.ClientState client = GetClient(message.Socket);
+            ClientState client = GetClient(message.Socket);
             if (client == null)
             {
                 return;

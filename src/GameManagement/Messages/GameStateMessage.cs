@@ -30,7 +30,7 @@ namespace AlvoLor.Shared.RemoteConsole.GameManagement.Messages
         /// Always builds a fresh GameState, so a received message never shares an instance with the
         /// sender's state.
         /// </summary>
-        protected override void Deserialize(Networking.NetworkReader reader)
+        protected override void Deserialize(NetworkReader reader)
         {
             GameState = new GameState();
             GameState.Deserialize(reader);

@@ -49,7 +49,7 @@ namespace AlvoLor.Shared.RemoteConsole.GameManagement.States
         /// Fields must be read in exactly the order Serialize writes them; any change needs both
         /// sides updated together.
         /// </summary>
-        public void Deserialize(Networking.NetworkReader reader)
+        public void Deserialize(NetworkReader reader)
         {
             GameMode = reader.ReadString();
             Scene = reader.ReadString();
